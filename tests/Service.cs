@@ -86,11 +86,16 @@ public sealed class Service : IDisposable
     return new(session.GetProperty("token").GetString()!, session.GetProperty("epoch").GetString()!, "Show", core);
   }
 
-  /// <summary>Pairs a new session and arms output to 127.0.0.1.</summary>
-  public async Task<Paired> Armed()
+  public static object Batch(Paired s, long revision, params object[] frames) =>
+    new { s.Epoch, s.ShowId, s.CoreSessionId, Revision = revision, Frames = frames };
+
+  /// <summary>Pairs a new session, arms output to 127.0.0.1 and sends one frame at revision 1, whose packet it takes.</summary>
+  public async Task<Paired> Armed(int universe, int level)
   {
     var session = await Pair();
     await Json("/api/v1/lighting/arm", new { session.Epoch, session.ShowId, session.CoreSessionId, Destination = "127.0.0.1", ReceiverConfigured = true }, session.Token);
+    await Json("/api/v1/lighting/frames", Batch(session, 1, Frame(universe, level)), session.Token);
+    Assert.Equal($"{universe}:{level},0,0", Packet());
     return session;
   }
 

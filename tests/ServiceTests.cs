@@ -12,9 +12,6 @@ public sealed class ServiceTests(Service service)
 {
   const string Lighting = "/api/v1/lighting/";
 
-  static object Batch(Paired s, long revision, params object[] frames) =>
-    new { s.Epoch, s.ShowId, s.CoreSessionId, Revision = revision, Frames = frames };
-
   [Fact]
   public void A_second_instance_exits_and_an_invalid_receiver_refuses_to_start()
   {
@@ -98,12 +95,12 @@ public sealed class ServiceTests(Service service)
   [Fact]
   public async Task Armed_frames_arrive_as_ArtDmx_and_a_universe_left_out_gets_zeros()
   {
-    var session = await service.Armed();
-    var status = await service.Json(Lighting + "frames", Batch(session, 1, Service.Frame(1, 255, 128, 7), Service.Frame(2, 9)), session.Token);
+    var session = await service.Armed(1, 1);
+    var status = await service.Json(Lighting + "frames", Service.Batch(session, 2, Service.Frame(1, 255, 128, 7), Service.Frame(2, 9)), session.Token);
     Assert.Equal("1:255,128,7", service.Packet());
     Assert.Equal("2:9,0,0", service.Packet());
     Assert.Equal("Sending resolved Program frames", status.GetProperty("reason").GetString());
-    await service.Json(Lighting + "frames", Batch(session, 2, Service.Frame(2, 10)), session.Token);
+    await service.Json(Lighting + "frames", Service.Batch(session, 3, Service.Frame(2, 10)), session.Token);
     Assert.Equal("1:0,0,0", service.Packet());
     Assert.Equal("2:10,0,0", service.Packet());
     await service.Json(Lighting + "disarm", session, session.Token);
@@ -112,9 +109,7 @@ public sealed class ServiceTests(Service service)
   [Fact]
   public async Task Blackout_zeroes_the_last_frames_and_release_resends_them()
   {
-    var session = await service.Armed();
-    await service.Json(Lighting + "frames", Batch(session, 1, Service.Frame(3, 200)), session.Token);
-    service.Packet();
+    var session = await service.Armed(3, 200);
     var on = await service.Json(Lighting + "blackout", new { session.Epoch, session.ShowId, session.CoreSessionId, Value = true }, session.Token);
     Assert.True(on.GetProperty("blackout").GetBoolean());
     Assert.Equal("3:0,0,0", service.Packet());
@@ -126,9 +121,7 @@ public sealed class ServiceTests(Service service)
   [Fact]
   public async Task Disarm_sends_zeros_and_renew_keeps_the_session()
   {
-    var session = await service.Armed();
-    await service.Json(Lighting + "frames", Batch(session, 1, Service.Frame(4, 50)), session.Token);
-    service.Packet();
+    var session = await service.Armed(4, 50);
     var disarmed = await service.Json(Lighting + "disarm", session, session.Token);
     Assert.False(disarmed.GetProperty("armed").GetBoolean());
     Assert.Equal("4:0,0,0", service.Packet());
@@ -161,10 +154,9 @@ public sealed class ServiceTests(Service service)
     var before = (await service.Json(Lighting + "status")).GetProperty("rejected").GetInt64();
     await service.Code();
     var wrongCode = await service.Send(Lighting + "pair", new { code = "00000000", showId = "Show", coreSessionId = Guid.NewGuid().ToString() });
-    var session = await service.Armed();
+    var session = await service.Armed(1, 0);
     var wrongToken = await service.Send(Lighting + "renew", session, "0000");
-    await service.Json(Lighting + "frames", Batch(session, 5, Service.Frame(1)), session.Token);
-    var stale = await service.Send(Lighting + "frames", Batch(session, 5, Service.Frame(1)), session.Token);
+    var stale = await service.Send(Lighting + "frames", Service.Batch(session, 1, Service.Frame(1)), session.Token);
     foreach (var (response, error) in new[] { (wrongCode, "Pairing code is invalid or expired."), (wrongToken, "Controller is unpaired"), (stale, "stale frame revision") })
     {
       Assert.Equal(HttpStatusCode.Conflict, response.StatusCode);
