@@ -44,7 +44,6 @@ async function refresh() {
 }
 
 async function pair(code) {
-  session = null;
   session = await call('pair', {code, showId: $('show').value, coreSessionId});
   $('message').textContent = 'Paired for ' + session.showId + '.';
 }
