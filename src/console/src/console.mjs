@@ -3,6 +3,7 @@
 const $ = id => document.getElementById(id);
 const coreSessionId = crypto.randomUUID();
 let session = null, revision = 0, sender = null, pendingRequest = null;
+const showError = error => { $('message').textContent = error.message; };
 
 async function call(path, body) {
   const headers = {'Content-Type': 'application/json'};
@@ -56,13 +57,13 @@ function authorize() {
 window.addEventListener('message', event => {
   if (event.origin !== location.origin || event.data?.type !== 'zendavia-light-authorize' || event.data.request !== pendingRequest) return;
   pendingRequest = null;
-  pair(event.data.code).catch(error => { $('message').textContent = error.message; });
+  pair(event.data.code).catch(showError);
 });
 
 async function arm() {
   await call('arm', {...identity(), destination: $('destination').value, receiverConfigured: $('configured').checked});
   await sendFrames();
-  sender = setInterval(() => sendFrames().catch(error => { $('message').textContent = error.message; }), 500);
+  sender = setInterval(() => sendFrames().catch(showError), 500);
 }
 
 async function disarm() {
@@ -89,9 +90,9 @@ for (const [id, action] of Object.entries(actions)) {
       await action();
       await refresh();
     } catch (error) {
-      $('message').textContent = error.message;
+      showError(error);
     }
   };
 }
-refresh().catch(error => { $('message').textContent = error.message; });
-setInterval(() => refresh().catch(error => { $('message').textContent = error.message; }), 1000);
+refresh().catch(showError);
+setInterval(() => refresh().catch(showError), 1000);
