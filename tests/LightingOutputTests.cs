@@ -41,10 +41,13 @@ public sealed class LightingOutputTests
   void Frames(LightingSession s, long revision, params UniverseFrame[] frames) =>
     output.Frames(Origin, s.Token, s.Epoch, s.ShowId, s.CoreSessionId, revision, frames);
 
-  string Reason() => (string)output.Status().GetType().GetProperty("reason")!.GetValue(output.Status())!;
+  string Reason()
+  {
+    var status = output.Status();
+    return (string)status.GetType().GetProperty("reason")!.GetValue(status)!;
+  }
 
-  /// <summary>The one-based universe and first channel of each packet sent, e.g. "1=200".</summary>
-  string[] Sent() => sent.Select(p => $"{p[14] + (p[15] << 8) + 1}={p[18]}").ToArray();
+  string[] Sent() => sent.Select(Service.Describe).ToArray();
 
   [Fact]
   public void The_frame_lease_stops_output_with_zeros_and_revokes_the_session()
@@ -56,7 +59,7 @@ public sealed class LightingOutputTests
     Assert.Single(sent);
     clock += 1;
     output.Tick();
-    Assert.Equal(["1=200", "1=0"], Sent());
+    Assert.Equal(["1:200,200,200", "1:0,0,0"], Sent());
     Assert.StartsWith("Core frame lease expired", Reason());
     Assert.Throws<InvalidOperationException>(() => output.Renew(Origin, s.Token, s.Epoch, s.ShowId, s.CoreSessionId));
   }
@@ -68,7 +71,7 @@ public sealed class LightingOutputTests
     Frames(s, 1, Frame(2, 9));
     output.Dispose();
     output.Dispose();
-    Assert.Equal(["2=9", "2=0"], Sent());
+    Assert.Equal(["2:9,9,9", "2:0,0,0"], Sent());
     Assert.Throws<ObjectDisposedException>(() => output.Status());
   }
 
@@ -79,7 +82,7 @@ public sealed class LightingOutputTests
     Frames(s, 1, Frame(1, 5));
     failNextSend = true;
     Assert.Throws<SocketException>(() => Frames(s, 2, Frame(2, 6)));
-    Assert.Equal(["1=5", "1=0", "2=0"], Sent());
+    Assert.Equal(["1:5,5,5", "1:0,0,0", "2:0,0,0"], Sent());
     Assert.Equal("UDP send failed; re-pair required", Reason());
     Assert.Throws<InvalidOperationException>(() => Frames(s, 3, Frame(2, 6)));
   }

@@ -102,13 +102,15 @@ public sealed class Service : IDisposable
   public static object Frame(int universe, params int[] levels) =>
     new { universe, channels = levels.Concat(new int[512 - levels.Length]).ToArray() };
 
-  /// <summary>Receives the next ArtDmx packet as its one-based universe and first three channels, e.g. "1:255,128,0".</summary>
+  /// <summary>An ArtDmx packet as its one-based universe and first three channels, e.g. "1:255,128,0".</summary>
+  public static string Describe(byte[] p) => $"{p[14] + (p[15] << 8) + 1}:{string.Join(",", p[18..21])}";
+
+  /// <summary>Receives the next ArtDmx packet, described as by Describe.</summary>
   public string Packet()
   {
     var receive = Udp.ReceiveAsync();
     Assert.True(receive.Wait(3000), "no ArtDmx packet arrived on 127.0.0.1:6454");
-    var p = receive.Result.Buffer;
-    return $"{p[14] + (p[15] << 8) + 1}:{string.Join(",", p[18..21])}";
+    return Describe(receive.Result.Buffer);
   }
 
   public void Dispose()
