@@ -16,7 +16,6 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using Microsoft.Net.Http.Headers;
-const string ReleaseVersion="0.5.0-review.1";const string ReleasePackageId="light-output-packaging-20261022.1";
 Start(args).GetAwaiter().GetResult();
 async Task Start(string[] args)
 {
@@ -51,7 +50,7 @@ async Task Start(string[] args)
     if(c.Request.Path.StartsWithSegments("/api/v1/lighting")){var origin=Origin(c);if(!LightingOutput.AllowedOrigin(origin)){c.Response.StatusCode=403;return;}c.Response.Headers.AccessControlAllowOrigin=origin;c.Response.Headers.Vary="Origin";if(c.Request.Method=="OPTIONS"){c.Response.Headers.AccessControlAllowMethods="GET, POST";c.Response.Headers.AccessControlAllowHeaders="Content-Type, Authorization";c.Response.Headers["Access-Control-Allow-Private-Network"]="true";c.Response.StatusCode=204;return;}}
     await next();
   });
-  app.MapGet("/health",()=>Results.Json(new{product="ZendaVia Light Output",version=ReleaseVersion,buildId=ReleasePackageId,origin="http://127.0.0.1:9476",desktopRequired=false,receiverVerified=false}));
+  app.MapGet("/health",()=>Results.Json(new{product="ZendaVia Light Output",version=LightingOutput.Version,buildId=LightingOutput.Build,origin=LightingOutput.LocalOrigin,desktopRequired=false,receiverVerified=false}));
   app.MapGet("/api/v1/lighting/status",(HttpContext c)=>Results.Json(output.Status(Origin(c))));
   // The response always reports udpSent as 0 and returns only what PreviewNodes builds.
   app.MapPost("/api/v1/lighting/nodes/preview",(HttpContext c,NodePreviewRequest r)=>Guard(()=>Results.Json(new{mode="simulator-only",udpSent=0,packets=output.PreviewNodes(Origin(c),Token(c),r.Epoch,r.ShowId,r.CoreSessionId,r.Plan,r.Frames)})));
@@ -99,7 +98,7 @@ async Task Start(string[] args)
   }
   app.MapGet("/",()=>Results.File(Path.Combine(AppContext.BaseDirectory,"console/index.html"),"text/html"));
   await app.StartAsync();
-  Console.WriteLine("ZendaVia Light Output "+ReleaseVersion+" — http://127.0.0.1:9476\nOutput starts stopped. Close this window or press Ctrl+C to stop the service.");
+  Console.WriteLine("ZendaVia Light Output "+LightingOutput.Version+" — http://127.0.0.1:9476\nOutput starts stopped. Close this window or press Ctrl+C to stop the service.");
   if(!args.Contains("--no-browser"))System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://127.0.0.1:9476"){UseShellExecute=true});
   // Any value other than an integer from 10 to 3600 after the flag throws; "--lifetime-seconds 60"
   // stops the host after 60 seconds.
@@ -116,7 +115,7 @@ partial class Program
  /// A request without an Origin header counts as the service's own origin only when Sec-Fetch-Site
  /// is same-origin; otherwise the result is an empty string.
  /// </summary>
- static string Origin(HttpContext c){var v=c.Request.Headers.Origin.ToString();return string.IsNullOrEmpty(v)&&c.Request.Headers["Sec-Fetch-Site"]=="same-origin"?"http://127.0.0.1:9476":v;}
+ static string Origin(HttpContext c){var v=c.Request.Headers.Origin.ToString();return string.IsNullOrEmpty(v)&&c.Request.Headers["Sec-Fetch-Site"]=="same-origin"?LightingOutput.LocalOrigin:v;}
  /// <summary>
  /// The prefix check is case-sensitive; "Bearer abc" yields "abc", and any other header yields an
  /// empty token.
