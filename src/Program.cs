@@ -15,13 +15,12 @@ using ZendaVia.Light.Output;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using Microsoft.Net.Http.Headers;
 Start(args).GetAwaiter().GetResult();
 async Task Start(string[] args)
 {
   // The named mutex keeps a second process from starting; when another instance holds it,
   // `created` is false and Start returns before anything binds the port.
-  bool created;using var single=new Mutex(true,"ZendaVia.Light.Output.9476",out created);if(!created){Console.Error.WriteLine("ZendaVia Light Output is already running on port 9476.");return;}
+  using var single=new Mutex(true,"ZendaVia.Light.Output.9476",out bool created);if(!created){Console.Error.WriteLine("ZendaVia Light Output is already running on port 9476.");return;}
   // The result is null when no receiver is given; otherwise it is added to every destination list
   // below.
   string? remoteTarget=ReceiverOption.Parse(args);
@@ -80,7 +79,7 @@ async Task Start(string[] args)
     // into the script. postMessage targets the requested origin, so only an opener at that origin
     // receives the code. Doubled braces are literal braces in the interpolated string.
     var body=authorizing
-      ?$"<p>Allow <strong>{HtmlEncoder.Default.Encode(origin)}</strong> to control this Show?</p><p class='muted'>{HtmlEncoder.Default.Encode(show)}</p><button id='approve'>Authorize this console</button><p id='result'>Output will remain stopped. Return to the console to Enable output.</p><script nonce='{nonce}'>document.getElementById('approve').onclick=()=>{{if(!window.opener){{document.getElementById('result').textContent='Open authorization from the console again.';return;}}window.opener.postMessage({System.Text.Json.JsonSerializer.Serialize(new{type="zendavia-light-authorize",request,code}) },{System.Text.Json.JsonSerializer.Serialize(origin)});document.getElementById('approve').disabled=true;document.getElementById('result').textContent='Approval sent. Return to the console.';setTimeout(()=>window.close(),300);}};</script>"
+      ?$"<p>Allow <strong>{HtmlEncoder.Default.Encode(origin)}</strong> to control this Show?</p><p class='muted'>{HtmlEncoder.Default.Encode(show)}</p><button id='approve'>Authorize this console</button><p id='result'>Output will remain stopped. Return to the console to Enable output.</p><script nonce='{nonce}'>document.getElementById('approve').onclick=()=>{{if(!window.opener){{document.getElementById('result').textContent='Open authorization from the console again.';return;}}window.opener.postMessage({JsonSerializer.Serialize(new{type="zendavia-light-authorize",request,code}) },{JsonSerializer.Serialize(origin)});document.getElementById('approve').disabled=true;document.getElementById('result').textContent='Approval sent. Return to the console.';setTimeout(()=>window.close(),300);}};</script>"
       :"<p>Enter this code in the console:</p><code id='pair-code'>"+code+"</code><p>Valid for two minutes. Authorization permits one origin, Show and controller session.</p>";
     return Results.Content("<!doctype html><html><meta charset=utf-8><meta name=viewport content='width=device-width,initial-scale=1'><title>Authorize ZendaVia Light</title><style>body{background:#0d131c;color:#e5edf6;font:16px system-ui;margin:32px;line-height:1.6}h1{color:#51d6f7}button{background:#51d6f7;border:0;border-radius:6px;padding:14px;font:inherit;font-weight:600;cursor:pointer}code{font-size:36px;color:#51d6f7}.muted{color:#9cabbc;font-size:12px}button:disabled{opacity:.5}</style><h1>ZendaVia Light Output</h1>"+body+"</html>","text/html");
   });
@@ -99,10 +98,10 @@ async Task Start(string[] args)
   app.MapGet("/",()=>Results.File(Path.Combine(AppContext.BaseDirectory,"console/index.html"),"text/html"));
   await app.StartAsync();
   Console.WriteLine("ZendaVia Light Output "+LightingOutput.Version+" — http://127.0.0.1:9476\nOutput starts stopped. Close this window or press Ctrl+C to stop the service.");
-  if(!args.Contains("--no-browser"))System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://127.0.0.1:9476"){UseShellExecute=true});
+  if(!args.Contains("--no-browser"))Process.Start(new ProcessStartInfo(LightingOutput.LocalOrigin){UseShellExecute=true});
   // Any value other than an integer from 10 to 3600 after the flag throws; "--lifetime-seconds 60"
   // stops the host after 60 seconds.
-  int life=Array.IndexOf(args,"--lifetime-seconds");if(life>=0){int seconds;if(life+1>=args.Length||!int.TryParse(args[life+1],out seconds)||seconds<10||seconds>3600)throw new ArgumentException("Invalid bounded test lifetime");_=Task.Delay(TimeSpan.FromSeconds(seconds)).ContinueWith(_=>app.Lifetime.StopApplication());}
+  int life=Array.IndexOf(args,"--lifetime-seconds");if(life>=0){if(life+1>=args.Length||!int.TryParse(args[life+1],out int seconds)||seconds<10||seconds>3600)throw new ArgumentException("Invalid bounded test lifetime");_=Task.Delay(TimeSpan.FromSeconds(seconds)).ContinueWith(_=>app.Lifetime.StopApplication());}
   await app.WaitForShutdownAsync();
   // Only these three exception types become a 409 with their message and a call to Rejected();
   // other exceptions are not caught.
