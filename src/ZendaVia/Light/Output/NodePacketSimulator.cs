@@ -44,7 +44,7 @@ internal static class NodePacketSimulator
     var nodeIds = new HashSet<string>();
     var ips = new HashSet<string>();
     var outputs = new HashSet<string>();
-    foreach (var node in plan.Nodes!)
+    foreach (var node in plan.Nodes)
     {
       // Ids and IPs are checked across the whole plan, so a repeat on any later node throws. The
       // ToString comparison accepts only the canonical dotted spelling of the address.
@@ -104,15 +104,15 @@ internal static class NodePacketSimulator
     }
     // The encoded bytes are discarded; every frame goes through Encode once before any packet is
     // built.
-    foreach (var frame in frames!)
+    foreach (var frame in frames)
     {
       LightingOutput.Encode(frame, 1);
     }
 
     var packets = new List<SimulatedNodePacket>();
-    foreach (var node in plan.Nodes!)
+    foreach (var node in plan.Nodes)
     {
-      foreach (var port in node!.Ports!.Where(
+      foreach (var port in node.Ports.Where(
         p => p.Direction == "output"))
       {
         // An output port whose source universe has no frame is skipped without error.

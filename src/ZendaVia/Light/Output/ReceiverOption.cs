@@ -17,7 +17,6 @@ internal static class ReceiverOption
       throw new ArgumentException("Specify only one Art-Net receiver.");
     }
     var idx = Array.IndexOf(args, "--artnet-target");
-    string? value;
     if (idx < 0)
     {
       return null;
@@ -34,7 +33,6 @@ internal static class ReceiverOption
       throw new ArgumentException(
         "Use one explicit unicast IPv4 Art-Net receiver address.");
     }
-    value = address.ToString();
-    return value;
+    return address.ToString();
   }
 }
