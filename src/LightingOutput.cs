@@ -12,7 +12,7 @@ public const string Version="0.5.0-review.1";public const string Build="light-ou
 /// All mutable state here is read and written only inside lock(gate), and deadlines are in now()
 /// units, the same units as the 2000 frame lease.
 /// </summary>
-readonly object gate=new();readonly string epoch=Guid.NewGuid().ToString("N");readonly Action<byte[],IPAddress> send;readonly Func<double> now;readonly Func<IReadOnlyList<string>> addresses;string destination="127.0.0.1";string? code;double codeExpires;int pairAttempts;LightingSession? session;double sessionExpires;bool armed,disabled,blackout;double lastFrameAt;long revision,sent,rejected;byte sequence;string[] armAddresses=Array.Empty<string>();string reason="Disarmed";
+readonly object gate=new();readonly string epoch=Guid.NewGuid().ToString("N");readonly Action<byte[],IPAddress> send;readonly Func<double> now;readonly Func<IReadOnlyList<string>> addresses;string destination="127.0.0.1";string? code;double codeExpires;int pairAttempts;LightingSession? session;double sessionExpires;bool armed,disposed,blackout;double lastFrameAt;long revision,sent,rejected;byte sequence;string[] armAddresses=Array.Empty<string>();string reason="Disarmed";
 UniverseFrame[] lastFrames=Array.Empty<UniverseFrame>();
 public LightingOutput(Action<byte[],IPAddress> send,Func<double> now,Func<IReadOnlyList<string>> addresses){this.send=send;this.now=now;this.addresses=addresses;}
 public static bool AllowedOrigin(string origin)=>origin is StandaloneOrigin or LocalOrigin or "http://127.0.0.1:3240";
@@ -52,7 +52,7 @@ public void Renew(string origin,string token,string sessionEpoch,string showId,s
 /// come from the copy taken at Arm.
 /// </summary>
 public object Status(string? origin=null){lock(gate){Check();Expire();return new{product="ZendaVia Light Output",version=Version,buildId=Build,apiVersion="zendavia-lighting-output/1",capabilities=new[]{"local-approval","session-renewal"},epoch,armed,blackout,destination,port=6454,allowedDestinations=armed?armAddresses:addresses(),sent,rejected,reason,leaseMs=2000,receiverConfirmed=false,paired=session is not null&&session.Origin==origin,showId=session is not null&&session.Origin==origin? session.ShowId:null,coreSessionId=session is not null&&session.Origin==origin? session.CoreSessionId:null};}}
-public void Tick(){lock(gate){if(!disabled)Expire();}}
+public void Tick(){lock(gate){if(!disposed)Expire();}}
 public SimulatedNodePacket[] PreviewNodes(string origin,string token,string sessionEpoch,string showId,string coreSessionId,NodePlan plan,UniverseFrame[] frames){lock(gate){Authorize(origin,token,sessionEpoch,showId,coreSessionId);if(armed)throw new InvalidOperationException("Stop live output before node simulation.");return NodePacketSimulator.Preview(plan,showId,frames);}}
 public void Rejected(){lock(gate)rejected++;}
 void Authorize(string origin,string token,string sessionEpoch,string showId,string coreSessionId){Check();Expire();if(session is null||now()>=sessionExpires||!Same(session.Token,token)||session.Epoch!=sessionEpoch||session.Origin!=origin||session.ShowId!=showId||session.CoreSessionId!=coreSessionId)throw new InvalidOperationException("Controller is unpaired, expired or belongs to another Show/session.");}
@@ -72,7 +72,7 @@ void Stop(string message,bool revoke){if(armed)foreach(var f in lastFrames)
 /// clears the 512 data bytes that follow the 18-byte header.
 /// </summary>
 void Send(UniverseFrame frame,bool zero){sequence=sequence==255?(byte)1:(byte)(sequence+1);var p=Encode(frame,sequence);if(zero)Array.Clear(p,18,512);send(p,IPAddress.Parse(destination));sent++;}
-void Check(){if(disabled)throw new ObjectDisposedException(nameof(LightingOutput));}
+void Check(){if(disposed)throw new ObjectDisposedException(nameof(LightingOutput));}
 /// <summary>
 /// Compares the UTF-8 bytes in fixed time, and a null candidate never matches.
 /// </summary>
@@ -85,7 +85,7 @@ static bool Same(string? a,string? b)=>b is not null&&CryptographicOperations.Fi
 public static byte[] Encode(UniverseFrame frame,byte sequence)
 {if(frame is null||frame.Universe<1||frame.Universe>32768||sequence==0||frame.Channels is null||frame.Channels.Length!=512||frame.Channels.Any(v=>v<0||v>255))throw new InvalidOperationException("Invalid ArtDmx frame.");var p=new byte[530];Encoding.ASCII.GetBytes("Art-Net\0").CopyTo(p,0);p[8]=0;p[9]=0x50;p[10]=0;p[11]=14;p[12]=sequence;p[14]=(byte)((frame.Universe-1)&0xff);p[15]=(byte)((frame.Universe-1)>>8);p[16]=2;p[17]=0;for(int i=0;i<512;i++)p[18+i]=(byte)frame.Channels[i];return p;}
 /// <summary>
-/// Stops output once, then sets disabled so Check rejects every later call and Tick does nothing.
+/// Stops output once, then sets disposed so Check rejects every later call and Tick does nothing.
 /// </summary>
-public void Dispose(){lock(gate){if(!disabled){Stop("Bridge stopped",true);disabled=true;}}}
+public void Dispose(){lock(gate){if(!disposed){Stop("Bridge stopped",true);disposed=true;}}}
 }
